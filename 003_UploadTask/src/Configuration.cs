@@ -1,0 +1,9 @@
+namespace UploadTask
+{
+    public class Configuration
+    {
+        public static int CloudUploadBlockSize = 1024 * 256;
+        public static string RESTService_BlockService { get { return "http://uploadblocks.example/UploadBlocks.svc/"; } }
+    }
+
+}
