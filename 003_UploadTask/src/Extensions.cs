@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace UploadTask
 {
-    public class Extensions
+    public static class Extensions
     {
         /// <summary>
         /// Reads the whole stream as UTF-8; disposing the reader also closes the given stream, so
@@ -29,7 +29,7 @@ namespace UploadTask
         /// Replaces each listed character with a percent escape, one pass per character; others,
         /// spaces included, pass through, so "a&amp;b/c" becomes "a%26b%2Fc". Null input throws.
         /// </summary>
-        public static string EncodeHTML(string pStringToEncode)
+        public static string EncodeHTML(this string pStringToEncode)
         {
             string aStrTempPloc = pStringToEncode;
 
