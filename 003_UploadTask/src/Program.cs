@@ -31,6 +31,7 @@ namespace UploadTask
                 Process mainApp = Process.GetProcessesByName("Style Jukebox").FirstOrDefault();
                 if (mainApp == null)
                     return;
+                mainApp.EnableRaisingEvents = true;
                 mainApp.Exited += MainApp_Exited;
 
                 string ipcChannelCode = cmdArgs[0];
