@@ -31,9 +31,9 @@ namespace Player
                 ChannelServices.RegisterChannel(new IpcServerChannel("StyleJukeboxAppRemoteConnection"), true);
                 RemotingConfiguration.RegisterWellKnownServiceType(typeof(PlaybackEngine.RemoteClass), "StyleJukeboxAppRemoteConnection", WellKnownObjectMode.Singleton);
             }
-            catch (RemotingException e)
+            catch (Exception e)
             {
-                Console.WriteLine(e.Message);
+                Console.WriteLine(e.GetBaseException().Message);
             }
 
             if (args.Length == 2 && args[0] == "upload")
@@ -54,7 +54,13 @@ namespace Player
             string ipcChannelCode = new Random().Next(100000, 999999).ToString();
             IPCServer initDataSender = new IPCServer();
             initDataSender.Start(string.Format("\\\\.\\pipe\\uploadipcserver{0}", ipcChannelCode));
-            Process.Start(Path.Combine(AppFolderPath, "UploadTask.exe"), ipcChannelCode);
+            // Mono starts a managed exe with the running executable, which in a bundle is the
+            // player itself, so there Mono is named.
+            string uploadTask = Path.Combine(AppFolderPath, "UploadTask.exe");
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("mono", string.Format("\"{0}\" {1}", uploadTask, ipcChannelCode));
+            else
+                Process.Start(uploadTask, ipcChannelCode);
 
             bool connected = TimeoutLoop.WhileTimeout(() => { return initDataSender.TotalConnectedClients == 0; },
                                                       TimeSpan.FromSeconds(50), () => { Thread.Sleep(50); }, 50);
