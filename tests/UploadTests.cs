@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 using UploadTask;
 using Xunit;
 
@@ -101,6 +102,47 @@ namespace BackEnd.Tests
             Assert.True(failed.WaitOne(0));
             Assert.Null(manager.webUploadResponse);
             manager.Dispose();
+            File.Delete(filePath);
+        }
+
+        [Fact]
+        public void RetriesAFailedBlockAndAnAssembleCallThatCannotConnect()
+        {
+            string prefix = LoopbackPrefix(), completePrefix = LoopbackPrefix();
+            HttpListener service = new HttpListener(), completeService = new HttpListener();
+            service.Prefixes.Add(prefix);
+            completeService.Prefixes.Add(completePrefix);
+            service.Start();
+            Environment.SetEnvironmentVariable("RESTService_BlockService", prefix);
+            new Thread(() =>
+            {
+                // The assemble call goes to a service that is not listening yet.
+                HttpListenerContext context = service.GetContext();
+                Environment.SetEnvironmentVariable("RESTService_BlockService", completePrefix);
+                context.Response.Close(Encoding.UTF8.GetBytes("{\"UploadID\":\"1\",\"UploadURL\":\"" + prefix + "upload?uploadid=1\"}"), false);
+                for (int put = 0; put < 2; put++)
+                {
+                    context = service.GetContext();
+                    context.Response.StatusCode = put == 0 ? 500 : 201;
+                    context.Response.Close();
+                }
+                Thread.Sleep(1000);
+                completeService.Start();
+                context = completeService.GetContext();
+                context.Response.Close(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new WebUploadResponse { NewItem = new CItem() })), false);
+            }) { IsBackground = true }.Start();
+            string filePath = Path.GetTempFileName();
+            File.WriteAllBytes(filePath, new byte[1000]);
+
+            ManualResetEvent completed = new ManualResetEvent(false);
+            Program.uploadSongIPCSender = new IPCServer();
+            REST_UploadManager manager = new REST_UploadManager(new UploadTaskInitData { FilePath = filePath }, File.OpenRead(filePath));
+            manager.UploadCompleted += (sender, args) => completed.Set();
+            manager.Upload();
+
+            Assert.True(completed.WaitOne(30000));
+            service.Close();
+            completeService.Close();
             File.Delete(filePath);
         }
 

@@ -463,9 +463,8 @@ namespace UploadTask
                     return;
                 }
 
-                // The buffer is cleared before the response arrives. A retry from
-                // ReadHttpResponseCallback would pass a null buffer.
-                lUploadBuffer = null;
+                // The buffer is kept until Dispose, so a retry from ReadHttpResponseCallback
+                // sends the block again.
                 System.GC.Collect();
 
                 iar = webRequest.BeginGetResponse(new AsyncCallback(ReadHttpResponseCallback), webRequest);
@@ -632,13 +631,14 @@ namespace UploadTask
 
                 request.Method = "POST";
                 request.Timeout = 300000;
-                Stream postStream = request.GetRequestStream();
-                postStream.Write(postBytes, 0, postBytes.Length);
-                postStream.Close();
 
+                Stream postStream = null;
                 HttpWebResponse response = null;
                 try
                 {
+                    postStream = request.GetRequestStream();
+                    postStream.Write(postBytes, 0, postBytes.Length);
+                    postStream.Close();
                     response = request.GetResponse() as HttpWebResponse;
                 }
                 catch
@@ -656,17 +656,21 @@ namespace UploadTask
                     catch { }
                     if (!success)
                     {
-                        path = Configuration.RESTService_BlockService + partialPath;
-                        request = (HttpWebRequest)WebRequest.Create(path);
-                        request.Method = "POST";
-                        request.Timeout = 300000;
-                        postStream = request.GetRequestStream();
-                        postStream.Write(postBytes, 0, postBytes.Length);
-                        postStream.Close();
-                        response = request.GetResponse() as HttpWebResponse;
-                        if (response != null)
-                            if (response.StatusCode == HttpStatusCode.OK)
-                                success = true;
+                        try
+                        {
+                            path = Configuration.RESTService_BlockService + partialPath;
+                            request = (HttpWebRequest)WebRequest.Create(path);
+                            request.Method = "POST";
+                            request.Timeout = 300000;
+                            postStream = request.GetRequestStream();
+                            postStream.Write(postBytes, 0, postBytes.Length);
+                            postStream.Close();
+                            response = request.GetResponse() as HttpWebResponse;
+                            if (response != null)
+                                if (response.StatusCode == HttpStatusCode.OK)
+                                    success = true;
+                        }
+                        catch { }
                     }
 
                     if (!success)
@@ -703,14 +707,18 @@ namespace UploadTask
                     catch { }
                     if (!success)
                     {
-                        path = Configuration.RESTService_BlockService + partialPath;
-                        request = (HttpWebRequest)WebRequest.Create(path);
-                        request.Method = "GET";
-                        request.Timeout = 300000;
-                        response = request.GetResponse() as HttpWebResponse;
-                        if (response != null)
-                            if (response.StatusCode == HttpStatusCode.OK)
-                                success = true;
+                        try
+                        {
+                            path = Configuration.RESTService_BlockService + partialPath;
+                            request = (HttpWebRequest)WebRequest.Create(path);
+                            request.Method = "GET";
+                            request.Timeout = 300000;
+                            response = request.GetResponse() as HttpWebResponse;
+                            if (response != null)
+                                if (response.StatusCode == HttpStatusCode.OK)
+                                    success = true;
+                        }
+                        catch { }
                     }
                     if (!success)
                     {
