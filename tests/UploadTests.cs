@@ -60,7 +60,7 @@ namespace BackEnd.Tests
                 }) { IsBackground = true }.Start();
 
                 // Three blocks of the configured size, the last one short.
-                string filePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + " a&b.mp3");
+                string filePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + " a&b+c!#%21.mp3");
                 byte[] song = new byte[Configuration.CloudUploadBlockSize * 2 + 1000];
                 new Random(1).NextBytes(song);
                 File.WriteAllBytes(filePath, song);
@@ -160,9 +160,11 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void EncodeHTMLEscapesWhatTheFileNameNeeds()
+        public void EncodeHTMLAndDecodeHTMLEscapeEachCharacterOnce()
         {
             Assert.Equal("a%26b%2Fc", "a&b/c".EncodeHTML());
+            Assert.Equal("a%21b%25", "a!b%".EncodeHTML());
+            Assert.Equal("%26", Extensions.DecodeHTML("%2526"));
         }
     }
 }

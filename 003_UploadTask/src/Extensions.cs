@@ -33,15 +33,15 @@ namespace UploadTask
         {
             string aStrTempPloc = pStringToEncode;
 
+            aStrTempPloc = aStrTempPloc.Replace(@"%", "%25");
             aStrTempPloc = aStrTempPloc.Replace("!", "%21");
             aStrTempPloc = aStrTempPloc.Replace(@"""", "%22");
             aStrTempPloc = aStrTempPloc.Replace(@"#", "%23");
             aStrTempPloc = aStrTempPloc.Replace(@"$", "%24");
-            aStrTempPloc = aStrTempPloc.Replace(@"%", "%25");
             aStrTempPloc = aStrTempPloc.Replace(@"&", "%26");
             aStrTempPloc = aStrTempPloc.Replace(@"'", "%27");
             aStrTempPloc = aStrTempPloc.Replace(@"*", "%2A");
-            aStrTempPloc = aStrTempPloc.Replace(@"`", "%2C");
+            aStrTempPloc = aStrTempPloc.Replace(@"`", "%60");
             aStrTempPloc = aStrTempPloc.Replace(@"/", "%2F");
             aStrTempPloc = aStrTempPloc.Replace(@"<", "%3C");
             aStrTempPloc = aStrTempPloc.Replace(@">", "%3E");
@@ -52,8 +52,8 @@ namespace UploadTask
         }
 
         /// <summary>
-        /// Undoes the listed escapes plus %3A and %20, then URL-decodes the rest, so a plus sign
-        /// also becomes a space: "a%2Fb+c" gives "a/b c". Null input throws.
+        /// Undoes the listed escapes plus %3A and %20, then URL-decodes the rest, %25 included, so
+        /// a plus sign also becomes a space: "a%2Fb+c" gives "a/b c". Null input throws.
         /// </summary>
         public static string DecodeHTML(string pStringToEncode)
         {
@@ -63,11 +63,10 @@ namespace UploadTask
             aStrTempPloc = aStrTempPloc.Replace("%22", @"""");
             aStrTempPloc = aStrTempPloc.Replace(@"%23", "#");
             aStrTempPloc = aStrTempPloc.Replace(@"%24", "$");
-            aStrTempPloc = aStrTempPloc.Replace(@"%25", "%");
             aStrTempPloc = aStrTempPloc.Replace(@"%26", "&");
             aStrTempPloc = aStrTempPloc.Replace(@"%27", "'");
             aStrTempPloc = aStrTempPloc.Replace(@"%2A", "*");
-            aStrTempPloc = aStrTempPloc.Replace(@"%2C", "`");
+            aStrTempPloc = aStrTempPloc.Replace(@"%60", "`");
             aStrTempPloc = aStrTempPloc.Replace(@"%2F", "/");
             aStrTempPloc = aStrTempPloc.Replace(@"%3C", "<");
             aStrTempPloc = aStrTempPloc.Replace(@"%3E", ">");

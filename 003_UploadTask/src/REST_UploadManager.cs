@@ -522,7 +522,7 @@ namespace UploadTask
                                 //This will throw exceptions
                                 try
                                 {
-                                    _uploadManager.webUploadResponse = UploadBufferFileComplete(_uploadManager.initData.Token, _uploadManager.initData.UserID, _uploadManager.initData.DeviceID, Path.GetFileName(_uploadManager.initData.FilePath).EncodeHTML(), _uploadManager.initData.SongHash, _uploadManager.uploadBuffer.UploadID, _uploadManager.initData.SongID, _uploadManager._ListBlockIDs);
+                                    _uploadManager.webUploadResponse = UploadBufferFileComplete(_uploadManager.initData.Token, _uploadManager.initData.UserID, _uploadManager.initData.DeviceID, Uri.EscapeDataString(Path.GetFileName(_uploadManager.initData.FilePath)), _uploadManager.initData.SongHash, _uploadManager.uploadBuffer.UploadID, _uploadManager.initData.SongID, _uploadManager._ListBlockIDs);
                                     // Success requires a NewItem in the response. A null response
                                     // or missing item raises UploadFailed with null args.
                                     if (_uploadManager.webUploadResponse != null && _uploadManager.webUploadResponse.NewItem != null)

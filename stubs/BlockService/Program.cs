@@ -112,7 +112,7 @@ namespace BlockService
                 NewItem = new CItem
                 {
                     IDSong = request.QueryString["songid"],
-                    Filename = Extensions.DecodeHTML(request.QueryString["filenamewithextension"]),
+                    Filename = request.QueryString["filenamewithextension"],
                     Size = new FileInfo(filePath).Length.ToString(),
                     Hash = request.QueryString["songhash"],
                     UserID = userID,
