@@ -202,6 +202,7 @@ namespace UploadTask
 
                         uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes(string.Format("error_uploadtaskcore - {0}", output)));
                         uploadSongIPCReceiver.Disconnect();
+                        return;
                     }
 
                     //try to write the response, sometimes this throws exception for no apparent reason
@@ -354,17 +355,20 @@ namespace UploadTask
         {
             for (int numTries = 0; numTries < 10; numTries++)
             {
+                FileStream fs = null;
                 try
                 {
-                    FileStream fs = new FileStream(fullPath, mode, access, share);
+                    fs = new FileStream(fullPath, mode, access, share);
                     fs.ReadByte();
                     fs.Seek(0, SeekOrigin.Begin);
                     return fs;
                 }
                 catch (IOException)
                 {
+                    if (fs != null)
+                        fs.Dispose();
                     Thread.Sleep(50);
-                    if (numTries == 10)
+                    if (numTries == 9)
                         throw;
                 }
             }

@@ -397,6 +397,9 @@ namespace UploadTask
                     if (System.Diagnostics.Debugger.IsAttached)
                     {
                     }
+                    if (_uploadManager.UploadFailed != null)
+                        _uploadManager.UploadFailed(this, new ErrorEventArgs(ex));
+                    _uploadManager.Dispose();
                 }
             }
 
@@ -425,11 +428,11 @@ namespace UploadTask
                         postStream.Flush();
                         TotalBytesWrilled += NextBytesToWrille;
 
-                        // _TotalBytesSent is shared by all four workers and updated without a
-                        // lock. Percentage is bytes sent times 100, divided by the file length.
+                        // _TotalBytesSent is shared by all four workers and updated atomically.
+                        // Percentage is bytes sent times 100, divided by the file length.
                         // For example, 5,242,880 of 10,485,760 gives 50. A message is sent only
                         // when the whole-number value changes.
-                        _uploadManager._TotalBytesSent += NextBytesToWrille;
+                        Interlocked.Add(ref _uploadManager._TotalBytesSent, NextBytesToWrille);
                         int tempPercentage = System.Convert.ToInt32((_uploadManager._TotalBytesSent * 100) / _uploadManager._FileData.Length);
                         if (_uploadManager.UploadPercentage != tempPercentage)
                         {
@@ -497,7 +500,9 @@ namespace UploadTask
                             {
 
                             }
-                            throw new Exception(response.StatusCode.ToString());
+                            HttpStatusCode statusCode = response.StatusCode;
+                            response.Close();
+                            throw new Exception(statusCode.ToString());
                         }
 
                         //if more blocks not yet sent, return and continue with next block
@@ -509,6 +514,7 @@ namespace UploadTask
                         }
                         else
                         {
+                            response.Close();
                             if (_Worker == null || _Worker.CancellationPending)
                                 return;
 
@@ -544,7 +550,7 @@ namespace UploadTask
                                     {
                                     }
                                     if (_uploadManager.UploadFailed != null)
-                                        _uploadManager.UploadFailed(this, null);
+                                        _uploadManager.UploadFailed(this, new ErrorEventArgs(e));
                                 }
                             }
                         }
