@@ -119,7 +119,7 @@ namespace BackEnd.Tests
                 // The assemble call goes to a service that is not listening yet.
                 HttpListenerContext context = service.GetContext();
                 Environment.SetEnvironmentVariable("RESTService_BlockService", completePrefix);
-                context.Response.Close(Encoding.UTF8.GetBytes("{\"UploadID\":\"1\",\"UploadURL\":\"" + prefix + "upload?uploadid=1\"}"), false);
+                context.Response.Close(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new UploadBufferCredentials { UploadID = "1", UploadURL = prefix + "upload?uploadid=1" })), false);
                 for (int put = 0; put < 2; put++)
                 {
                     context = service.GetContext();
