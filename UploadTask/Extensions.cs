@@ -31,52 +31,52 @@ namespace UploadTask
         /// </summary>
         public static string EncodeHTML(this string pStringToEncode)
         {
-            string aStrTempPloc = pStringToEncode;
+            string aStrEncoded = pStringToEncode;
 
-            aStrTempPloc = aStrTempPloc.Replace(@"%", "%25");
-            aStrTempPloc = aStrTempPloc.Replace("!", "%21");
-            aStrTempPloc = aStrTempPloc.Replace(@"""", "%22");
-            aStrTempPloc = aStrTempPloc.Replace(@"#", "%23");
-            aStrTempPloc = aStrTempPloc.Replace(@"$", "%24");
-            aStrTempPloc = aStrTempPloc.Replace(@"&", "%26");
-            aStrTempPloc = aStrTempPloc.Replace(@"'", "%27");
-            aStrTempPloc = aStrTempPloc.Replace(@"*", "%2A");
-            aStrTempPloc = aStrTempPloc.Replace(@"`", "%60");
-            aStrTempPloc = aStrTempPloc.Replace(@"/", "%2F");
-            aStrTempPloc = aStrTempPloc.Replace(@"<", "%3C");
-            aStrTempPloc = aStrTempPloc.Replace(@">", "%3E");
-            aStrTempPloc = aStrTempPloc.Replace(@"\", "%5C");
-            aStrTempPloc = aStrTempPloc.Replace(@"@", "%40");
+            aStrEncoded = aStrEncoded.Replace(@"%", "%25");
+            aStrEncoded = aStrEncoded.Replace("!", "%21");
+            aStrEncoded = aStrEncoded.Replace(@"""", "%22");
+            aStrEncoded = aStrEncoded.Replace(@"#", "%23");
+            aStrEncoded = aStrEncoded.Replace(@"$", "%24");
+            aStrEncoded = aStrEncoded.Replace(@"&", "%26");
+            aStrEncoded = aStrEncoded.Replace(@"'", "%27");
+            aStrEncoded = aStrEncoded.Replace(@"*", "%2A");
+            aStrEncoded = aStrEncoded.Replace(@"`", "%60");
+            aStrEncoded = aStrEncoded.Replace(@"/", "%2F");
+            aStrEncoded = aStrEncoded.Replace(@"<", "%3C");
+            aStrEncoded = aStrEncoded.Replace(@">", "%3E");
+            aStrEncoded = aStrEncoded.Replace(@"\", "%5C");
+            aStrEncoded = aStrEncoded.Replace(@"@", "%40");
 
-            return aStrTempPloc;
+            return aStrEncoded;
         }
 
         /// <summary>
         /// Undoes the listed escapes plus %3A and %20, then URL-decodes the rest, %25 included, so
         /// a plus sign also becomes a space: "a%2Fb+c" gives "a/b c". Null input throws.
         /// </summary>
-        public static string DecodeHTML(string pStringToEncode)
+        public static string DecodeHTML(string pStringToDecode)
         {
-            string aStrTempPloc = pStringToEncode;
+            string aStrDecoded = pStringToDecode;
 
-            aStrTempPloc = aStrTempPloc.Replace("%21", "!");
-            aStrTempPloc = aStrTempPloc.Replace("%22", @"""");
-            aStrTempPloc = aStrTempPloc.Replace(@"%23", "#");
-            aStrTempPloc = aStrTempPloc.Replace(@"%24", "$");
-            aStrTempPloc = aStrTempPloc.Replace(@"%26", "&");
-            aStrTempPloc = aStrTempPloc.Replace(@"%27", "'");
-            aStrTempPloc = aStrTempPloc.Replace(@"%2A", "*");
-            aStrTempPloc = aStrTempPloc.Replace(@"%60", "`");
-            aStrTempPloc = aStrTempPloc.Replace(@"%2F", "/");
-            aStrTempPloc = aStrTempPloc.Replace(@"%3C", "<");
-            aStrTempPloc = aStrTempPloc.Replace(@"%3E", ">");
-            aStrTempPloc = aStrTempPloc.Replace(@"%5C", "\\");
-            aStrTempPloc = aStrTempPloc.Replace(@"%40", "@");
-            aStrTempPloc = aStrTempPloc.Replace(@"%3A", ":");
-            aStrTempPloc = aStrTempPloc.Replace(@"%20", " ");
-            aStrTempPloc = RestSharp.Contrib.HttpUtility.UrlDecode(aStrTempPloc);
+            aStrDecoded = aStrDecoded.Replace("%21", "!");
+            aStrDecoded = aStrDecoded.Replace("%22", @"""");
+            aStrDecoded = aStrDecoded.Replace(@"%23", "#");
+            aStrDecoded = aStrDecoded.Replace(@"%24", "$");
+            aStrDecoded = aStrDecoded.Replace(@"%26", "&");
+            aStrDecoded = aStrDecoded.Replace(@"%27", "'");
+            aStrDecoded = aStrDecoded.Replace(@"%2A", "*");
+            aStrDecoded = aStrDecoded.Replace(@"%60", "`");
+            aStrDecoded = aStrDecoded.Replace(@"%2F", "/");
+            aStrDecoded = aStrDecoded.Replace(@"%3C", "<");
+            aStrDecoded = aStrDecoded.Replace(@"%3E", ">");
+            aStrDecoded = aStrDecoded.Replace(@"%5C", "\\");
+            aStrDecoded = aStrDecoded.Replace(@"%40", "@");
+            aStrDecoded = aStrDecoded.Replace(@"%3A", ":");
+            aStrDecoded = aStrDecoded.Replace(@"%20", " ");
+            aStrDecoded = RestSharp.Contrib.HttpUtility.UrlDecode(aStrDecoded);
 
-            return aStrTempPloc;
+            return aStrDecoded;
         }
     }
 }

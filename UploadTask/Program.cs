@@ -37,7 +37,7 @@ namespace UploadTask
                 string ipcChannelCode = cmdArgs[0];
 
                 uploadSongIPCReceiver = new IPCClient();
-                uploadSongIPCReceiver.ServerDisconnected += SongHashIPC_ServerDisconnected;
+                uploadSongIPCReceiver.ServerDisconnected += UploadSongIPCReceiver_ServerDisconnected;
                 uploadSongIPCReceiver.Connect(string.Format("\\\\.\\pipe\\uploadipcserver{0}", ipcChannelCode));
 
                 //wait until connections to named pipes are opened
@@ -305,7 +305,7 @@ namespace UploadTask
         /// Named pipe have shutdown client process.
         /// Main proess must have crashed.
         /// </summary>
-        static void SongHashIPC_ServerDisconnected()
+        static void UploadSongIPCReceiver_ServerDisconnected()
         {
             if (Debugger.IsAttached)
                 Debug.WriteLine("UploadTask IPC client has shut down because server disconnected");

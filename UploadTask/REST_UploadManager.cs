@@ -418,21 +418,21 @@ namespace UploadTask
                     Stream postStream = webRequest.EndGetRequestStream(asynchronousResult);
 
                     //send in pieces
-                    int TotalBytesWrilled = 0;
-                    while (TotalBytesWrilled < lBytesReadCurrentBlock)
+                    int TotalBytesWritten = 0;
+                    while (TotalBytesWritten < lBytesReadCurrentBlock)
                     {
                         if (_Worker == null || _Worker.CancellationPending)
                             return;
-                        int NextBytesToWrille = (lBytesReadCurrentBlock - TotalBytesWrilled > 10000) ? 10000 : (lBytesReadCurrentBlock - TotalBytesWrilled);
-                        postStream.Write(lUploadBuffer, TotalBytesWrilled, NextBytesToWrille);
+                        int NextBytesToWrite = (lBytesReadCurrentBlock - TotalBytesWritten > 10000) ? 10000 : (lBytesReadCurrentBlock - TotalBytesWritten);
+                        postStream.Write(lUploadBuffer, TotalBytesWritten, NextBytesToWrite);
                         postStream.Flush();
-                        TotalBytesWrilled += NextBytesToWrille;
+                        TotalBytesWritten += NextBytesToWrite;
 
                         // _TotalBytesSent is shared by all four workers and updated atomically.
                         // Percentage is bytes sent times 100, divided by the file length.
                         // For example, 5,242,880 of 10,485,760 gives 50. A message is sent only
                         // when the whole-number value changes.
-                        Interlocked.Add(ref _uploadManager._TotalBytesSent, NextBytesToWrille);
+                        Interlocked.Add(ref _uploadManager._TotalBytesSent, NextBytesToWrite);
                         int tempPercentage = System.Convert.ToInt32((_uploadManager._TotalBytesSent * 100) / _uploadManager._FileData.Length);
                         if (_uploadManager.UploadPercentage != tempPercentage)
                         {
