@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Net;
-using System.Runtime.Serialization.Json;
-using UploadTask;
 
 namespace UploadTask
 {
@@ -56,8 +54,6 @@ namespace UploadTask
 
                     throw new Exception("erorr_nointernet");
                 }
-
-                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(string));
 
                 string jsonResult = Extensions.HttpStreamToString(response.GetResponseStream());
 

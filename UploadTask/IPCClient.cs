@@ -159,7 +159,7 @@ namespace UploadTask
         {
             // stream is created on the read thread, so a send right after Connect can find it
             // null; that failure is retried like any other.
-            return SendMessage(message, default(int));
+            return SendMessage(message, 0);
         }
 
         // Sends a message to the server over a named pipe
@@ -180,7 +180,7 @@ namespace UploadTask
                 // about 1.25 s.
                 Thread.Sleep(250);
                 if (Retries < 4)
-                    return SendMessage(message, Retries = Retries + 1);
+                    return SendMessage(message, Retries + 1);
                 return false;
             }
         }

@@ -74,8 +74,7 @@ namespace UploadTask
                     return;
                 }
                 
-                string test = Encoding.UTF8.GetString(uploadData);
-                initData = JsonConvert.DeserializeObject<UploadTaskInitData>(test);
+                initData = JsonConvert.DeserializeObject<UploadTaskInitData>(Encoding.UTF8.GetString(uploadData));
                 if (initData == null)
                 {
                     uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes("error_initdata"));
@@ -95,9 +94,6 @@ namespace UploadTask
 
                     try
                     {
-                        DateTime processingStarted = DateTime.UtcNow;
-                        double elapsedms = 0;
-
                         #region IEventHandlers
 
                         REST_UploadManager lUploadFile = new REST_UploadManager(initData, uploadFile);
@@ -231,7 +227,7 @@ namespace UploadTask
             {
                 try
                 {
-                    uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes(string.Format("error - not authorized")));
+                    uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes("error - not authorized"));
                     uploadSongIPCReceiver.Disconnect();
                 }
                 catch { }
@@ -243,7 +239,7 @@ namespace UploadTask
                 {
                     if (IsFileLocked(new FileInfo(initData.FilePath)))
                     {
-                        uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes(string.Format("error - filelocked")));
+                        uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes("error - filelocked"));
                         uploadSongIPCReceiver.Disconnect();
 
                         return;

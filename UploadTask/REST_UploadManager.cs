@@ -368,14 +368,7 @@ namespace UploadTask
                 try
                 {
                     string url = string.Format("{0}&comp=block&blockid={1}", _uploadManager.uploadBuffer.UploadURL, _uploadManager._ListBlockIDs[LocalCurrentBlock]);
-                    string tempUrl = url;
-                    lWebRequest = (HttpWebRequest)WebRequest.Create(tempUrl);
-                    try
-                    {
-                    }
-                    catch
-                    {
-                    }
+                    lWebRequest = (HttpWebRequest)WebRequest.Create(url);
                     lWebRequest.Method = "PUT";
                     // Without write buffering ContentLength must be set before writing, and
                     // exactly that many bytes must be written. Here it is the bytes actually read,
@@ -410,8 +403,6 @@ namespace UploadTask
             private void WriteToStreamCallback(IAsyncResult asynchronousResult)
             {
                 HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-                IAsyncResult iar;
-
                 try
                 {
                     // End the operation
@@ -436,7 +427,7 @@ namespace UploadTask
                         int tempPercentage = System.Convert.ToInt32((_uploadManager._TotalBytesSent * 100) / _uploadManager._FileData.Length);
                         if (_uploadManager.UploadPercentage != tempPercentage)
                         {
-                            Program.uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes(string.Format("percentage:{0}", System.Convert.ToInt32(tempPercentage))));
+                            Program.uploadSongIPCSender.SendMessage(Encoding.UTF8.GetBytes(string.Format("percentage:{0}", tempPercentage)));
                             _uploadManager.UploadPercentage = tempPercentage;
                         }
                         if (_Worker == null || _Worker.CancellationPending)
@@ -447,10 +438,6 @@ namespace UploadTask
                 }
                 catch (Exception ex)
                 {
-                    if (ex.GetType() == typeof(WebException))
-                    {
-                        WebException tempWEx = ex as WebException;
-                    }
                     if (System.Diagnostics.Debugger.IsAttached)
                     {
 
@@ -470,7 +457,7 @@ namespace UploadTask
                 // sends the block again.
                 System.GC.Collect();
 
-                iar = webRequest.BeginGetResponse(new AsyncCallback(ReadHttpResponseCallback), webRequest);
+                webRequest.BeginGetResponse(new AsyncCallback(ReadHttpResponseCallback), webRequest);
             }
 
 
@@ -626,7 +613,7 @@ namespace UploadTask
                         tempCBlockIDStr += "-------";
                 }
 
-                byte[] postBytes = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(tempCBlockIDStr)).ToArray();
+                byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(tempCBlockIDStr);
 
                 string partialPath = string.Format("account/{0}/uploadbufferfilecomplete?auth_token={1}&device_id={2}&filenamewithextension={3}&songhash={4}&uploadid={5}&songid={6}",
                                             UserID, AuthToken, DeviceID, FilenameWithExtension, PreSongHash, UploadID, SongID);
